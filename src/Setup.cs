@@ -23,7 +23,7 @@ static class Setup
     const string HostName = "com.dratenia.evtevo";
     static readonly string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "evteVo");
     static readonly string NativeDir = Path.Combine(Root, "native");
-    static readonly string BinDir = Path.Combine(Root, "bin");
+    public static readonly string BinDir = Path.Combine(Root, "bin");
     static readonly string[] RegHosts = new string[] {
         @"Software\Google\Chrome\NativeMessagingHosts\" + HostName,
         @"Software\Microsoft\Edge\NativeMessagingHosts\" + HostName
@@ -239,7 +239,7 @@ static class Setup
     public static string DownloadCodex(string dir, Action<long, long> progress)
     {
         Directory.CreateDirectory(dir);
-        string url = "https://github.com/openai/codex/releases/latest/download/codex-" + Arch() + "-pc-windows-msvc.exe.tar.gz";
+        string url = (Environment.GetEnvironmentVariable("CODEX_RELEASE_URL") ?? "https://github.com/openai/codex/releases/latest/download/") + "codex-" + Arch() + "-pc-windows-msvc.exe.tar.gz";
         string tmp = Path.Combine(dir, "codex.download");
         HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
         req.UserAgent = "evteVo-Setup";

@@ -6,7 +6,7 @@ using System.Reflection;
 using System.Windows.Forms;
 
 /// <summary>
-/// ssokIQ 설치 창 — PC 연결 프로그램 설치 + Codex 준비 + ChatGPT 로그인.
+/// evteVo 설치 창 — PC 연결 프로그램 설치 + Codex 준비 + ChatGPT 로그인.
 ///  - 관리자 권한 없음(현재 사용자 범위)
 ///  - 제거기 등록 포함
 /// </summary>
@@ -35,7 +35,7 @@ internal class SetupForm : Form
 
     public SetupForm()
     {
-        Text = "ssokIQ";
+        Text = "evteVo";
         Font = new Font(Setup.UiFont, 10f);
         ClientSize = new Size(520, 360);
         FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -45,12 +45,12 @@ internal class SetupForm : Form
         try { Icon = Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location); }
         catch { }
 
-        title.Text = T("ssokIQ AI 연결", "Connect ssokIQ AI");
+        title.Text = T("evteVo AI 연결", "Connect evteVo AI");
         title.Font = new Font(Font.FontFamily, 16f, FontStyle.Bold);
         title.SetBounds(28, 22, 470, 34);
 
-        sub.Text = T("내 ChatGPT 구독으로 ssokIQ 의 AI 기능(제목 · 썸네일 · 설명 · 챕터)을 쓰도록 이 PC 를 준비합니다. 몇 분이면 끝납니다.",
-                     "Sets up this PC so ssokIQ AI features (titles, thumbnails, descriptions, chapters) run on your own ChatGPT subscription. Takes a few minutes.");
+        sub.Text = T("내 ChatGPT 구독으로 evteVo 의 AI 기능(제목 · 썸네일 · 설명 · 챕터)을 쓰도록 이 PC 를 준비합니다. 몇 분이면 끝납니다.",
+                     "Sets up this PC so evteVo AI features (titles, thumbnails, descriptions, chapters) run on your own ChatGPT subscription. Takes a few minutes.");
         sub.ForeColor = Color.FromArgb(90, 95, 120);
         sub.SetBounds(30, 60, 460, 44);
 
@@ -140,8 +140,7 @@ internal class SetupForm : Form
                 Ui(delegate { bar.Visible = true; bar.Value = 0; Step(s2, 1, T("Codex 내려받는 중", "Downloading Codex")); });
                 // Per-user folder under LocalApplicationData, so the download needs no
                 // administrator rights.
-                string dir = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ssokIQ"), "bin");
-                codex = Setup.DownloadCodex(dir, delegate(long got, long total)
+                codex = Setup.DownloadCodex(Setup.BinDir, delegate(long got, long total)
                 {
                     // An unknown size (zero or negative) gives no percentage; the bar just stays
                     // where it is.
@@ -230,8 +229,8 @@ internal class SetupForm : Form
             phase = Phase.Done;
             Step(s3, 2, T("ChatGPT 로그인됨", "Signed in to ChatGPT"));
             title.Text = T("준비가 끝났습니다", "You’re all set");
-            note.Text = T("크롬의 ssokIQ 로 돌아가세요. 몇 초 안에 \"연결됨\"으로 바뀝니다. 바뀌지 않으면 크롬을 껐다 켜 주세요.",
-                          "Go back to ssokIQ in Chrome — it switches to “Connected” within seconds. If not, restart Chrome.");
+            note.Text = T("크롬의 evteVo 로 돌아가세요. 몇 초 안에 \"연결됨\"으로 바뀝니다. 바뀌지 않으면 크롬을 껐다 켜 주세요.",
+                          "Go back to evteVo in Chrome — it switches to “Connected” within seconds. If not, restart Chrome.");
             main.Text = T("완료", "Done");
             main.Enabled = true;
         });
