@@ -8,6 +8,7 @@ using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -367,15 +368,17 @@ static class Setup
     {
         using (Process p = Process.Start(Psi(exe, args)))
         {
-            string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+            // Both streams are read while the timeout runs, so a full error stream or a stalled child
+            // cannot block the wait.
+            Task<string> output = p.StandardOutput.ReadToEndAsync(), error = p.StandardError.ReadToEndAsync();
             if (!p.WaitForExit(sec * 1000))
             {
                 try { p.Kill(); } catch { }
                 code = -1;
-                return output;
+                return "";
             }
             code = p.ExitCode;
-            return output;
+            return output.Result + error.Result;
         }
     }
 }

@@ -108,12 +108,16 @@ internal class SetupForm : Form
     {
         if (phase == Phase.Ready || phase == Phase.Failed)
         {
+            // Disabling the button before the worker starts means the second click of a double
+            // click finds it off, so only one worker runs.
+            phase = Phase.Working; main.Enabled = false;
             // Background threads so that closing the window mid-download or mid-login does not
             // keep the process alive.
             new System.Threading.Thread(Work) { IsBackground = true }.Start();
         }
         else if (phase == Phase.NeedLogin)
         {
+            phase = Phase.LoggingIn; main.Enabled = false;
             new System.Threading.Thread(Login) { IsBackground = true }.Start();
         }
         else if (phase == Phase.Done)
@@ -124,9 +128,6 @@ internal class SetupForm : Form
 
     private void Work()
     {
-        // Disabling the button comes first, so a double click during setup is ignored until the
-        // worker re-enables it.
-        Ui(delegate { phase = Phase.Working; main.Enabled = false; });
         try
         {
             Ui(delegate { Step(s1, 1, T("PC 연결 프로그램 설치 중", "Installing the PC connector")); });
@@ -186,7 +187,7 @@ internal class SetupForm : Form
 
     private void Login()
     {
-        Ui(delegate { phase = Phase.LoggingIn; main.Enabled = false; Step(s3, 1, T("브라우저에서 로그인하는 중", "Waiting for you to sign in in the browser")); });
+        Ui(delegate { Step(s3, 1, T("브라우저에서 로그인하는 중", "Waiting for you to sign in in the browser")); });
         try
         {
             Process p = Setup.StartLogin(codex);
@@ -203,6 +204,7 @@ internal class SetupForm : Form
             // Any login process still running at the end is killed; a failure to kill (for
             // example, it exited meanwhile) is ignored.
             if (!p.HasExited) { try { p.Kill(); } catch { } }
+            p.Dispose();
             // Sign-in is checked once more after the process stops, so a login completed just as
             // it exited still counts.
             if (Setup.LoggedIn(codex)) { Finish(); return; }

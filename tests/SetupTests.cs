@@ -118,13 +118,22 @@ public class SetupTests
         using (Sandbox box = new Sandbox())
         {
             box.StartDisplay();
-            box.Server("release-server.py", "" + box.ReleasePort);
+            Process release = box.Server("release-server.py", "" + box.ReleasePort);
             Process setup = box.Start("mono", Sandbox.SetupExe, false);
             Assert.Equal(0, box.Run("xdotool", "search --sync --name ^evteVo$", out output));
             string window = output.Trim();
             string codex = Path.Combine(box.Root, "bin/codex.exe");
 
-            // the main button: "Start setup", then "Sign in to ChatGPT" once the window asks (clicks while it works are ignored)
+            // a double click on "Start setup" runs one setup: one download, and no "Try again" on the way to the sign-in step
+            box.Run("xdotool", "mousemove --window " + window + " 390 321 click --repeat 2 --delay 0 1", out output);
+            bool failed = false;
+            for (int i = 0; i < 600 && box.Run("xdotool", "search --name \"^Sign in to ChatGPT$\"", out output) != 0; i++)
+                failed |= box.Run("xdotool", "search --name \"^Try again$\"", out output) == 0;
+            Assert.False(failed);
+            box.Stop(release);
+            Assert.Single(Regex.Matches(release.StandardError.ReadToEnd(), "GET /codex"));
+
+            // the main button, now "Sign in to ChatGPT" (clicks while it works are ignored)
             ClickUntil(box, window, () => Sandbox.Running(codex, "login"));
             box.SignIn();
             ClickUntil(box, window, () => setup.HasExited);   // "Done" closes the program
