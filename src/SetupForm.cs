@@ -55,7 +55,7 @@ internal class SetupForm : Form
         sub.SetBounds(30, 60, 460, 44);
 
         Label[] steps = { s1, s2, s3 };
-        for (int i = 0; i < 3; i++) steps[i].SetBounds(30, 116 + i * 32, 460, 26);
+        for (int i = 0; i < steps.Length; i++) steps[i].SetBounds(30, 116 + i * 32, 460, 26);
 
         bar.SetBounds(30, 216, 460, 14);
         bar.Visible = false;
